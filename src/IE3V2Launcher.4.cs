@@ -115,7 +115,7 @@ internal partial class IE3V2Launcher : Form {
         }
         if (btnVoiceToggle != null) {
             btnVoiceToggle.Selected = false; btnVoiceToggle.IsToggle = true; btnVoiceToggle.VerticalGradient = true; btnVoiceToggle.ToggleOn = voicesEnabled;
-            btnVoiceToggle.Icon = voicesEnabled ? VrIconKind.SpeakerOn : VrIconKind.SpeakerOff;
+            btnVoiceToggle.Icon = voicesEnabled ? VrIconKind.VoiceOn : VrIconKind.VoiceOff;
             btnVoiceToggle.Text = "VOIX DES PERSONNAGES";
             btnVoiceToggle.ToggleBadgeText = voicesEnabled ? "ACTIVÉES" : "DÉSACTIVÉES";
             btnVoiceToggle.ToggleBadgeBg = voicesEnabled ? Color.FromArgb(46, VrStyle.CyanA) : Color.FromArgb(30, 125, 148, 188);

@@ -15,7 +15,7 @@ using System.Runtime.InteropServices;
 
 internal partial class IE3V2Launcher : Form
 {
-    private bool ShowVrConfirmDialog(IWin32Window owner, string title, string subtitle, string message, string confirmText, Color accentCol)
+    private static bool ShowVrConfirmDialog(IWin32Window owner, string title, string subtitle, string message, string confirmText, Color accentCol)
     {
         using (Form dlg = new Form())
         {

@@ -110,9 +110,9 @@ internal partial class IE3V2Launcher : Form
             dlg.ClientSize = new Size(468, 176);
             dlg.StartPosition = FormStartPosition.CenterParent; dlg.FormBorderStyle = FormBorderStyle.None; dlg.ControlBox = false; dlg.ShowInTaskbar = false;
             dlg.BackColor = VrStyle.BgDeep; dlg.ForeColor = Color.White;
-            dlg.HandleCreated += (s, e) => ApplyDarkTitleBar((Form)s);
+            dlg.HandleCreated += (s, e) => DwmNative.ApplyWindowPolish(((Form)s).Handle, true);
             typeof(Form).InvokeMember("DoubleBuffered", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.SetProperty, null, dlg, new object[] { true });
-            dlg.Paint += (s, e) => VrStyle.FillBg(e.Graphics, dlg.ClientSize);
+            dlg.Paint += (s, e) => PaintVrModalBackground(e.Graphics, dlg.ClientSize.Width, dlg.ClientSize.Height, Color.FromArgb(155, VrStyle.GoldA));
 
             Panel hdr = new Panel();
             hdr.Location = new Point(2, 2); hdr.Size = new Size(dlg.ClientSize.Width - 4, 48);
@@ -120,9 +120,9 @@ internal partial class IE3V2Launcher : Form
             hdr.Paint += (s, e) =>
             {
                 Rectangle r = new Rectangle(0, 0, ((Panel)s).Width, 3);
-                e.Graphics.FillRectangle(VrStyle.Grad(r, VrStyle.GoldA, VrStyle.Magenta), 0, 0, r.Width, 3);
+                e.Graphics.FillRectangle(VrStyle.MakeLinearBrush(r, VrStyle.GoldA, VrStyle.Magenta, LinearGradientMode.Horizontal), 0, 0, r.Width, 3);
                 using (Pen headerPen = new Pen(Color.FromArgb(70, 196, 174, 255))) e.Graphics.DrawLine(headerPen, 0, 47, ((Panel)s).Width, 47);
-                using (Brush headerLine = VrStyle.Grad(r, Color.FromArgb(0, 0, 0, 0), Color.FromArgb(210, 130, 225, 255)))
+                using (Brush headerLine = VrStyle.MakeLinearBrush(r, Color.FromArgb(0, 0, 0, 0), Color.FromArgb(210, 130, 225, 255), LinearGradientMode.Horizontal))
                     e.Graphics.FillRectangle(headerLine, 0, 46, ((Panel)s).Width, 2);
             };
 

@@ -17,7 +17,7 @@ partial class IE3V2Launcher : Form
     const int DESIGN_H = 630;
 
     const ulong IE3_EXPECTED_TITLE_ID = 0x00040000000F7F00UL;
-    const ulong CS_EXPECTED_TITLE_ID  = 0x000400000011BB00UL;
+    const ulong CS_EXPECTED_TITLE_ID  = 0x0004000000136D00UL;
     const string LAUNCHER_VERSION = "3.2.0";
 
     TabMode currentTab = TabMode.Host;
@@ -122,7 +122,7 @@ partial class IE3V2Launcher : Form
 
     // Fade curtain
     Form fadeCurtain;
-    FadeKind fadeKind = FadeKind.Idle;
+    FadeKind fadeKind = FadeKind.None;
     Stopwatch fadeWatch;
     System.Windows.Forms.Timer fadeTimer;
     double fadeDurationMs = 1000.0;
@@ -132,8 +132,16 @@ partial class IE3V2Launcher : Form
     Point lastCursorPos = Point.Empty;
     DateTime lastMouseMoveUtc = DateTime.MinValue;
 
-    enum TabMode { Host, Join, PlaySolo }
-    enum FadeKind { Idle, ToIE3, ToMenu }
+    enum TabMode { Host, Join, Solo }
+    enum FadeKind { None, HubToIntro, IntroOutSkip, IntroOutEnd, RevealIE3 }
+
+    // Design-size geometry captured once, so every rescale starts from the same values.
+    class BaseMetric
+    {
+        public Rectangle Bounds;
+        public float FontSize;
+        public int SkewOrCut;
+    }
 
     // === Intro video state (Media Foundation) ===
     Panel videoContainer;

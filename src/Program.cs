@@ -279,7 +279,7 @@ partial class IE3V2Launcher : Form
     }
 
 
-    private void PaintVrModalBackground(Graphics g, int w, int h, Color borderCol)
+    private static void PaintVrModalBackground(Graphics g, int w, int h, Color borderCol)
     {
         g.SmoothingMode = SmoothingMode.AntiAlias;
         using (LinearGradientBrush b = VrStyle.MakeLinearBrush(new Rectangle(0,0,w,h), Color.FromArgb(9,16,34), VrStyle.BgDeep, LinearGradientMode.Vertical))
@@ -291,7 +291,7 @@ partial class IE3V2Launcher : Form
         using (Pen p = new Pen(borderCol, 1.8f)) g.DrawRectangle(p, 1, 1, w-3, h-3);
     }
 
-    private Panel BuildVrModalHeader(Form dlg, string title, string subtitle, Color accentCol)
+    private static Panel BuildVrModalHeader(Form dlg, string title, string subtitle, Color accentCol)
     {
         // Layout uses fixed pixels, so automatic scaling is turned off.
         dlg.AutoScaleMode = AutoScaleMode.None;
@@ -435,7 +435,7 @@ partial class IE3V2Launcher : Form
         return null;
     }
 
-    private void ShowVrMessageDialog(IWin32Window owner, string title, string subtitle, string message, Color accentCol, VrIconKind iconKind)
+    private static void ShowVrMessageDialog(IWin32Window owner, string title, string subtitle, string message, Color accentCol, VrIconKind iconKind)
     {
         using (Form dlg = new Form())
         {

@@ -25,6 +25,7 @@ internal static class VrStyle
     public static readonly Color GreenB = Color.FromArgb(0, 158, 112);
     public static readonly Color RedA = Color.FromArgb(255, 62, 92);
     public static readonly Color RedB = Color.FromArgb(188, 22, 54);
+    public static readonly Color Magenta = Color.FromArgb(255, 64, 200);
     public static readonly Color TextDark = Color.FromArgb(9, 15, 30);
 
     public static LinearGradientBrush MakeLinearBrush(Rectangle r, Color c1, Color c2, LinearGradientMode mode)

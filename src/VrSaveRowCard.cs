@@ -1,0 +1,7 @@
+using System; using System.Drawing; using System.Windows.Forms;
+internal partial class IE3V2Launcher : Form
+{
+    private partial class VrSaveRowCard : Control
+    {
+    }
+}
