@@ -598,9 +598,12 @@ partial class IE3V2Launcher : Form
                 // hasExited.
                 if (Interlocked.Exchange(ref hasExited, 1) == 0)
                 {
+                    // Read now: releaseProc below disposes the process, after which ExitCode throws.
+                    int exitCode = gameProc.ExitCode;
                     BeginInvoke(new Action(() =>
                     {
-                        string launchExeName = isCs ? "cs_v2.exe" : "inazuma_eleven_3_v26.exe";
+                        AddSavePlaySeconds(isCs, launchedSaveId, (long)(DateTime.UtcNow - sessionStart).TotalSeconds);
+                        string launchExeName = isCs ? "cs_v2.exe" : "boej_v2.exe";
                         // Checked after exit, so it reflects whether the executable disappeared
                         // while the game ran.
                         bool launchExeGone = !File.Exists(Path.Combine(gameProc.StartInfo.WorkingDirectory, launchExeName));
@@ -612,9 +615,9 @@ partial class IE3V2Launcher : Form
                         if (launchExeGone) { LocalInstallGuard.MarkRuntimeProtected(); LocalInstallGuard.HideDebugDirIfAntivirusNoticeSeen(); }
 
                         // When CrashWatch handles the exit, the local-install focus is skipped.
-                        if (CrashWatch.ExplainExit(gameProc.ExitCode, gameLabel, logPath, isCs, launchExeGone))
+                        if (CrashWatch.ExplainExit(exitCode, gameLabel, logPath, isCs, launchExeGone))
                             return;
-                        if (gameProc.ExitCode != 0) FocusLocalInstallIfPack();
+                        if (exitCode != 0) FocusLocalInstallIfPack();
                     }));
                 }
                 releaseProc();
