@@ -209,9 +209,6 @@ public class GameTests
     /// <summary>Answers the file dialog with the file that pick gives; records and closes other dialogs.</summary>
     static System.Windows.Forms.Timer PickFile(List<string> seen, Func<string> pick)
     {
-        // Mono's file dialog keeps its history in ~/.mono/mwf_config, written at exit: send it to a temp file.
-        object mwf = typeof(Form).Assembly.GetType("System.Windows.Forms.MWFConfig").GetField("Instance", NP | BindingFlags.Public).GetValue(null);
-        mwf.GetType().GetField("full_file_name", NP).SetValue(mwf, Path.Combine(T.TempDir(), "mwf_config"));
         var t = new System.Windows.Forms.Timer { Interval = 150 };
         t.Tick += delegate
         {
