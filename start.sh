@@ -13,6 +13,7 @@ cp -r "$out/." "$app/"
 cfg=$app/launcher_v2_config.txt
 [ -f "$cfg" ] || echo "RELAY=127.0.0.2:${RELAY_PORT:-22448}" > "$cfg"
 relay=$(sed -n 's/^RELAY=//p' "$cfg" | tail -n 1)
+case "$relay" in 127.0.0.1:*|*:*[!0-9]*|*:) relay= ;; esac
 case "$relay" in 127.*:*) ;; *) echo "launcher_v2_config.txt must say RELAY=127.0.0.2:<port>" >&2; exit 1 ;; esac
 export XDG_RUNTIME_DIR=${XDG_RUNTIME_DIR:-$(mktemp -d)}
 export LD_LIBRARY_PATH=$root/stubs/bin${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}

@@ -212,7 +212,7 @@ internal partial class IE3V2Launcher : Form
                             report("Préparation de la restauration...", restartLauncher ? "Intégration du personnage personnalisé" : null, (int)(900));
                             string applyPrepErr = LauncherData.PrepareApplyPackases(
                                 toReplace, tempZips, baseDir, tempDir, restartLauncher,
-                                (msg) => report("Préparation de la restauration... " + msg, null, 100));
+                                (msg) => report("Préparation de la restauration... " + msg, null, 900));
                             if (applyPrepErr != null) failMsg = applyPrepErr;
                         }
 
@@ -221,7 +221,7 @@ internal partial class IE3V2Launcher : Form
                             report("Installation des mises à jour...", null, 900);
                             string applyErr = LauncherData.ApplyPreparedPack(
                                 toReplace, baseDir, "MAJ_V2", restartLauncher,
-                                (msg) => report("Installation des mises à jour... " + msg, null, 100));
+                                (msg) => report("Installation des mises à jour... " + msg, null, 900));
                             if (applyErr != null) failMsg = applyErr;
                         }
 

@@ -141,6 +141,13 @@ internal class VrSlantButton : Control {
         base.OnMouseUp(e);
     }
 
+    // Only the left button clicks: the right button is left to MouseUp handlers (music popup).
+    protected override void OnClick(EventArgs e) {
+        MouseEventArgs me = e as MouseEventArgs;
+        if (me != null && me.Button != MouseButtons.Left) return;
+        base.OnClick(e);
+    }
+
     protected override void OnPaint(PaintEventArgs e) {
         Graphics g = e.Graphics;
         g.SmoothingMode = SmoothingMode.AntiAlias;

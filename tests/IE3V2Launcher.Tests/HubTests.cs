@@ -206,8 +206,10 @@ public class HubTests
             Assert.True(T.Get<bool>(f, "bgmEnabled"));
             Assert.Contains("BGM_ON=1", Cfg(f));
 
-            // Right click opens the volume popup, a second one closes it.
+            // Right click opens the volume popup without muting, a second one closes it.
             T.Call(btn, "OnMouseUp", right);
+            T.Call(btn, "OnClick", right);
+            Assert.True(T.Get<bool>(f, "bgmEnabled"));
             var pop = (Form)T.Get(f, "bgmVolumePopup");
             Assert.True(pop != null && pop.Visible);
             T.Call(btn, "OnMouseUp", right);
