@@ -36,8 +36,7 @@ public class GameTests
     /// <summary>Lays the emulator stand-ins and right ROMs into the game folders under baseDir.</summary>
     static void LayGames(IE3V2Launcher f)
     {
-        string repo = AppDomain.CurrentDomain.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(repo, "stubs"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
+        string repo = T.Repo();
         string b = (string)T.Get(f, "baseDir");
         foreach (var g in new[] { new { Dir = "Inazuma Eleven 3", Exe = "boej_v2.exe", Tid = Ie3 }, new { Dir = "Chrono Stones", Exe = "cs_v2.exe", Tid = Cs } })
         {

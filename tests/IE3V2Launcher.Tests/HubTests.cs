@@ -12,26 +12,6 @@ using Xunit;
 /// <summary>Jobs 1-4 and 14: start and relay pill, startup intro, hub music, game tiles, window.</summary>
 public class HubTests
 {
-    static readonly string Crash = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher_crash.log");
-
-    /// <summary>
-    /// As T.WithLauncher, with the program's UI-thread crash handler in place: a fault inside an
-    /// event writes launcher_crash.log (as it would for the user), which the test then refuses.
-    /// </summary>
-    static void Run(Action<IE3V2Launcher> body, int relayPort = 0)
-    {
-        File.Delete(Crash);
-        T.Ui(() =>
-        {
-            ThreadExceptionEventHandler h = (s, e) => T.Call(typeof(IE3V2Launcher), "LogFatalCrash", "UIThread", e.Exception);
-            Application.ThreadException += h;
-            var f = T.NewLauncher(relayPort);
-            try { f.Show(); T.Pump(300); body(f); }
-            finally { if (!f.IsDisposed) f.Close(); f.Dispose(); Application.ThreadException -= h; }
-        });
-        Assert.False(File.Exists(Crash), File.Exists(Crash) ? File.ReadAllText(Crash) : "");
-    }
-
     static string Dir(IE3V2Launcher f) { return T.Get<string>(f, "baseDir"); }
     static string Cfg(IE3V2Launcher f) { return File.ReadAllText(T.Get<string>(f, "configPath")); }
     static bool Playing(IE3V2Launcher f) { return T.Get<bool>(f, "isPlayingIntro"); }
@@ -59,13 +39,6 @@ public class HubTests
 
     static void Be(byte[] b, int at, int v) { for (int i = 0; i < 4; i++) b[at + i] = (byte)(v >> (24 - 8 * i)); }
 
-    static string Repo()
-    {
-        string d = AppDomain.CurrentDomain.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(d, "stubs"))) d = Path.GetDirectoryName(d.TrimEnd('/'));
-        return d;
-    }
-
     static bool Wait(Func<bool> until)
     {
         for (int i = 0; i < 100 && !until(); i++) Thread.Sleep(50);
@@ -88,10 +61,7 @@ public class HubTests
         int port = T.FreePort();
         var log = new List<string>();
         Func<string, int> heard = w => { lock (log) return log.Count(l => l.EndsWith(w)); };
-        var relay = Process.Start(new ProcessStartInfo("python3", "\"" + Path.Combine(Repo(), "stubs", "relay.py") + "\" 127.0.0.2 " + port + " \"" + T.TempDir() + "\"")
-        { UseShellExecute = false, RedirectStandardOutput = true });
-        relay.OutputDataReceived += (s, e) => { if (e.Data != null) lock (log) log.Add(e.Data); };
-        relay.BeginOutputReadLine();
+        var relay = T.Stub("relay.py", "127.0.0.2 " + port + " \"" + T.TempDir() + "\"", l => { lock (log) log.Add(l); });
         var clients = new List<TcpClient>();
         string sid = null;
         try
@@ -101,7 +71,7 @@ public class HubTests
             clients.Add(Send(port, "HEARTBEAT OTHERPLAYER"));
             clients.Add(Send(port, "ROOM HUBT1"));
             clients.Add(Send(port, "ROOM HUBT1"));
-            Run(f =>
+            T.WithLauncher(f =>
             {
                 var tiles = (VrGameTile[])T.Get(f, "gameTiles");
                 Assert.Equal(6, tiles.Length);
@@ -121,8 +91,7 @@ public class HubTests
         finally
         {
             foreach (var c in clients) c.Close();
-            relay.Kill();
-            relay.WaitForExit(3000);
+            T.Stop(relay);
         }
     }
 
@@ -130,7 +99,7 @@ public class HubTests
     public void WithoutRelayThePingEndsOffline()
     {
         // Nothing listens on the configured port: "HORS LIGNE", no player count.
-        Run(f =>
+        T.WithLauncher(f =>
         {
             Assert.True(T.Pump(4000, () => T.Get<int>(f, "lastRelayPingMs") < -1));
             Assert.Equal(-1, T.Get<int>(f, "onlinePlayersCount"));
@@ -140,7 +109,7 @@ public class HubTests
     [Fact]
     public void StartupIntroPlaysBehindTheCurtainThenRevealsTheHubOrIsSkipped()
     {
-        Run(f =>
+        T.WithLauncher(f =>
         {
             string mp4 = Path.Combine(Dir(f), "assets", "PritaTo_Intro_Complete.mp4");
             Mp4(mp4, 1200);
@@ -176,7 +145,7 @@ public class HubTests
     [Fact]
     public void HubMusicButtonMutesStepsWithTheWheelAndOpensThePopup()
     {
-        Run(f =>
+        T.WithLauncher(f =>
         {
             var btn = ((List<VrSlantButton>)T.Get(f, "bgmButtons"))[0];
             var right = new MouseEventArgs(MouseButtons.Right, 1, 5, 5, 0);
@@ -220,7 +189,7 @@ public class HubTests
     [Fact]
     public void GameTilesOpenTheirViewAfterTheirIntro()
     {
-        Run(f =>
+        T.WithLauncher(f =>
         {
             var tiles = (VrGameTile[])T.Get(f, "gameTiles");
             Panel ie3 = P(f, "ie3Panel"), hub = P(f, "hubPanel");
@@ -254,7 +223,7 @@ public class HubTests
         Environment.SetEnvironmentVariable("STUB_LOG", stub);
         try
         {
-            Run(f =>
+            T.WithLauncher(f =>
             {
                 Panel header = P(f, "hubHeader");
                 Func<VrIconKind, VrSlantButton> btn = k => header.Controls.OfType<VrSlantButton>().First(b => b.Icon == k);

@@ -12,33 +12,11 @@ using Xunit;
 /// <summary>Update (job 12) through the relay stand-in, Discord presence (job 13), and their rules.</summary>
 public class NetTests
 {
-    static string Repo()
-    {
-        string d = AppDomain.CurrentDomain.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(d, "stubs"))) d = Path.GetDirectoryName(d.TrimEnd(Path.DirectorySeparatorChar));
-        return d;
-    }
-
-    static Process Run(string script, string args, string xdg = null)
-    {
-        var psi = new ProcessStartInfo("python3", "\"" + Path.Combine(Repo(), "stubs", script) + "\" " + args) { UseShellExecute = false, RedirectStandardOutput = true };
-        if (xdg != null) psi.EnvironmentVariables["XDG_RUNTIME_DIR"] = xdg;
-        Process p = Process.Start(psi);
-        p.BeginOutputReadLine();
-        return p;
-    }
-
     static Process Relay(string served, int port)
     {
-        Process p = Run("relay.py", "127.0.0.2 " + port + " \"" + served + "\"");
+        Process p = T.Stub("relay.py", "127.0.0.2 " + port + " \"" + served + "\"");
         Assert.True(SpinWait.SpinUntil(() => { try { new TcpClient("127.0.0.2", port).Close(); return true; } catch { return false; } }, 5000));
         return p;
-    }
-
-    static void Stop(Process p)
-    {
-        try { p.Kill(); p.WaitForExit(2000); } catch { }
-        p.Dispose();
     }
 
     /// <summary>A zip holding contenu.txt with the given text.</summary>
@@ -118,7 +96,7 @@ public class NetTests
                 Assert.Equal(new[] { "boej_v2_data", "cs_v2_data" }, Directory.GetDirectories(launcher).Select(Path.GetFileName).OrderBy(n => n));
             }, port);
         }
-        finally { Stop(relay); }
+        finally { T.Stop(relay); }
     }
 
     [Fact]
@@ -163,7 +141,7 @@ public class NetTests
                 }
             }, port);
         }
-        finally { Stop(relay); }
+        finally { T.Stop(relay); }
     }
 
     [Fact]
@@ -212,7 +190,7 @@ public class NetTests
         string run = T.TempDir(), log = Path.Combine(run, "presences.log");
         string oldXdg = Environment.GetEnvironmentVariable("XDG_RUNTIME_DIR");
         Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", run);
-        Process discord = Run("discord_ipc.py", "\"" + log + "\"", run);
+        Process discord = T.Stub("discord_ipc.py", "\"" + log + "\"", null, run);
         try
         {
             Assert.True(SpinWait.SpinUntil(() => File.Exists(Path.Combine(run, "discord-ipc-0")), 5000));
@@ -233,7 +211,7 @@ public class NetTests
         }
         finally
         {
-            Stop(discord);
+            T.Stop(discord);
             Environment.SetEnvironmentVariable("XDG_RUNTIME_DIR", oldXdg);
         }
     }

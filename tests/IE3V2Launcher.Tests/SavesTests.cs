@@ -17,9 +17,7 @@ public class SavesTests
     static string Sandbox()
     {
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", T.TempDir());
-        string d = AppDomain.CurrentDomain.BaseDirectory;
-        while (!Directory.Exists(Path.Combine(d, "stubs"))) d = Path.GetDirectoryName(d.TrimEnd('/', '\\'));
-        string stubs = Path.Combine(d, "stubs"), path = Environment.GetEnvironmentVariable("PATH") ?? "";
+        string stubs = Path.Combine(T.Repo(), "stubs"), path = Environment.GetEnvironmentVariable("PATH") ?? "";
         if (!path.StartsWith(stubs + Path.PathSeparator)) Environment.SetEnvironmentVariable("PATH", stubs + Path.PathSeparator + path);
         string log = Path.Combine(T.TempDir(), "opener.log");
         Environment.SetEnvironmentVariable("STUB_LOG", log);

@@ -193,13 +193,48 @@ internal static class T
         }
     }
 
+    static readonly string CrashLog = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher_crash.log");
+
+    /// <summary>
+    /// Runs the body on a shown launcher, with the program's UI-thread crash handler in place: a
+    /// fault inside an event writes launcher_crash.log (as it would for the user), which fails the test.
+    /// </summary>
     public static void WithLauncher(Action<IE3V2Launcher> body, int relayPort = 0, string extraConfig = "")
     {
+        File.Delete(CrashLog);
         Ui(() =>
         {
+            ThreadExceptionEventHandler h = (s, e) => Call(typeof(IE3V2Launcher), "LogFatalCrash", "UIThread", e.Exception);
+            Application.ThreadException += h;
             var f = NewLauncher(relayPort, extraConfig);
             try { f.Show(); Pump(300); body(f); }
-            finally { f.Close(); f.Dispose(); }
+            finally { if (!f.IsDisposed) f.Close(); f.Dispose(); Application.ThreadException -= h; }
         });
+        Xunit.Assert.False(File.Exists(CrashLog), File.Exists(CrashLog) ? File.ReadAllText(CrashLog) : "");
+    }
+
+    /// <summary>The checkout's root: the folder holding stubs/.</summary>
+    public static string Repo()
+    {
+        string d = AppDomain.CurrentDomain.BaseDirectory;
+        while (!Directory.Exists(Path.Combine(d, "stubs"))) d = Path.GetDirectoryName(d.TrimEnd(Path.DirectorySeparatorChar));
+        return d;
+    }
+
+    /// <summary>Starts a python stand-in of stubs/, each line it prints handed to onLine.</summary>
+    public static System.Diagnostics.Process Stub(string script, string args, Action<string> onLine = null, string xdg = null)
+    {
+        var psi = new System.Diagnostics.ProcessStartInfo("python3", "\"" + Path.Combine(Repo(), "stubs", script) + "\" " + args) { UseShellExecute = false, RedirectStandardOutput = true };
+        if (xdg != null) psi.EnvironmentVariables["XDG_RUNTIME_DIR"] = xdg;
+        var p = System.Diagnostics.Process.Start(psi);
+        p.OutputDataReceived += (s, e) => { if (e.Data != null && onLine != null) onLine(e.Data); };
+        p.BeginOutputReadLine();
+        return p;
+    }
+
+    public static void Stop(System.Diagnostics.Process p)
+    {
+        try { p.Kill(); p.WaitForExit(2000); } catch { }
+        p.Dispose();
     }
 }
