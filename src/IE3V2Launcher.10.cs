@@ -256,46 +256,8 @@ internal partial class IE3V2Launcher : Form
         int w = heroPanel.Width;
         int h = heroPanel.Height;
         float s = uiScale;
-        int notchW = (int)Math.Round(18f * s);
-        int line = (int)Math.Round(2f * s);
         Color accentCol = activeGameIsCS ? Color.FromArgb(55, 225, 165) : VrStyle.GoldA;
-        Image banner = activeGameIsCS ? csBannerImg : bannerImg;
-
-        using (GraphicsPath path = new GraphicsPath())
-        {
-            path.AddPolygon(new Point[] { new Point(0, 0), new Point(w, 0), new Point(w, h - notchW), new Point(0, h - line) });
-            g.SetClip(path);
-            using (LinearGradientBrush fill = VrStyle.MakeLinearBrush(new Rectangle(0, 0, w, h), Color.FromArgb(14, 26, 54), Color.FromArgb(8, 15, 32), LinearGradientMode.Horizontal))
-            {
-                g.FillRectangle(fill, 0, 0, w, h);
-            }
-            if (banner != null)
-            {
-                // Cover-crop the banner to the header strip, then shade it so the title stays readable.
-                float srcH = Math.Min(banner.Height, banner.Width * (float)h / w);
-                g.InterpolationMode = InterpolationMode.HighQualityBilinear;
-                g.DrawImage(banner, new RectangleF(0, 0, w, h), new RectangleF(0, (banner.Height - srcH) * 0.35f, banner.Width, srcH), GraphicsUnit.Pixel);
-                using (LinearGradientBrush shade = VrStyle.MakeLinearBrush(new Rectangle(0, 0, w, h), Color.FromArgb(238, 8, 15, 32), Color.FromArgb(150, 8, 15, 32), LinearGradientMode.Horizontal))
-                {
-                    g.FillRectangle(shade, 0, 0, w, h);
-                }
-            }
-            using (SolidBrush accent = new SolidBrush(Color.FromArgb(24, 0, 224, 255)))
-            {
-                g.FillPolygon(accent, new Point[]
-                {
-                    new Point(w - (int)(260 * s), 0), new Point(w - (int)(220 * s), 0),
-                    new Point(w - (int)(280 * s), h), new Point(w - (int)(320 * s), h)
-                });
-            }
-            g.ResetClip();
-        }
-
-        using (LinearGradientBrush underline = VrStyle.MakeLinearBrush(new Point(0, h), new Point(w, h - notchW), accentCol, VrStyle.CyanA))
-        using (Pen linePen = new Pen(underline, Math.Max(2.5f, 3f * s)))
-        {
-            g.DrawLine(linePen, 0, h - line, w, h - notchW);
-        }
+        PaintHeaderBand(g, w, h, s, activeGameIsCS ? csBannerImg : bannerImg, accentCol);
 
         string title = activeGameIsCS ? "CHRONO STONES" : "INAZUMA ELEVEN 3";
         string sub = activeGameIsCS ? "INAZUMA ELEVEN GO 2  •  TONNERRE  •  COOP ONLINE 60 FPS" : "LES OGRES ATTAQUENT !  •  COOP ONLINE";

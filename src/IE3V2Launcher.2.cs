@@ -601,6 +601,32 @@ internal partial class IE3V2Launcher : Form
         int h = hubHeader.Height;
         float s = uiScale;
 
+        PaintHeaderBand(g, w, h, s, null, VrStyle.GoldA);
+
+        // Titre principal
+        using (Font logo = new Font("Segoe UI", 24 * s, FontStyle.Bold | FontStyle.Italic))
+        {
+            // A translucent black copy is drawn first, offset by 2 × s, as a shadow under the
+            // white title.
+            VrStyle.DrawCleanText(g, "INAZUMA ELEVEN", logo, new RectangleF(30 * s, 16 * s, 560 * s, 44 * s), Color.FromArgb(135, 0, 0, 0), StringAlignment.Near, StringAlignment.Near, false);
+            VrStyle.DrawCleanText(g, "INAZUMA ELEVEN", logo, new RectangleF(28 * s, 14 * s, 560 * s, 44 * s), Color.White, StringAlignment.Near, StringAlignment.Near, false);
+        }
+
+        // Sous-titre
+        using (Font logoSub = new Font("Segoe UI", 10.5f * s, FontStyle.Bold | FontStyle.Italic))
+        {
+            VrStyle.DrawCleanText(g, "CHOISISSEZ VOTRE JEU", logoSub, new RectangleF(32 * s, 62 * s, 440 * s, 24 * s), VrStyle.GoldA, StringAlignment.Near, StringAlignment.Near, false);
+        }
+
+        DrawOnlinePill(g, w, s);
+    }
+
+    /// <summary>
+    /// The slanted header band shared by the hub and the game view, with an optional banner behind
+    /// it and an underline starting from lineColor.
+    /// </summary>
+    private void PaintHeaderBand(Graphics g, int w, int h, float s, Image banner, Color lineColor)
+    {
         // Bandeau en biseau avec petite encoche à droite
         int notchW = (int)Math.Round(18f * s);
         // The right edge stops notchW above the bottom and the left edge stops line above it,
@@ -625,6 +651,17 @@ internal partial class IE3V2Launcher : Form
             {
                 g.FillRectangle(fill, 0, 0, w, h);
             }
+            if (banner != null)
+            {
+                // Cover-crop the banner to the header strip, then shade it so the title stays readable.
+                float srcH = Math.Min(banner.Height, banner.Width * (float)h / w);
+                g.InterpolationMode = InterpolationMode.HighQualityBilinear;
+                g.DrawImage(banner, new RectangleF(0, 0, w, h), new RectangleF(0, (banner.Height - srcH) * 0.35f, banner.Width, srcH), GraphicsUnit.Pixel);
+                using (LinearGradientBrush shade = VrStyle.MakeLinearBrush(new Rectangle(0, 0, w, h), Color.FromArgb(238, 8, 15, 32), Color.FromArgb(150, 8, 15, 32), LinearGradientMode.Horizontal))
+                {
+                    g.FillRectangle(shade, 0, 0, w, h);
+                }
+            }
             using (SolidBrush accent = new SolidBrush(Color.FromArgb(24, 0, 224, 255)))
             {
                 g.FillPolygon(accent, new Point[]
@@ -636,29 +673,12 @@ internal partial class IE3V2Launcher : Form
             g.ResetClip();
         }
 
-        // The underline follows the slanted edge, going from gold at the left to cyan at the
-        // right.
-        using (LinearGradientBrush underline = VrStyle.MakeLinearBrush(new Point(0, h), new Point(w, h - notchW), VrStyle.GoldA, VrStyle.CyanA))
+        // The underline follows the slanted edge, going from gold (the game's accent in its view)
+        // at the left to cyan at the right.
+        using (LinearGradientBrush underline = VrStyle.MakeLinearBrush(new Point(0, h), new Point(w, h - notchW), lineColor, VrStyle.CyanA))
         using (Pen linePen = new Pen(underline, Math.Max(2.5f, 3f * s)))
         {
             g.DrawLine(linePen, 0, h - line, w, h - notchW);
         }
-
-        // Titre principal
-        using (Font logo = new Font("Segoe UI", 24 * s, FontStyle.Bold | FontStyle.Italic))
-        {
-            // A translucent black copy is drawn first, offset by 2 × s, as a shadow under the
-            // white title.
-            VrStyle.DrawCleanText(g, "INAZUMA ELEVEN", logo, new RectangleF(30 * s, 16 * s, 560 * s, 44 * s), Color.FromArgb(135, 0, 0, 0), StringAlignment.Near, StringAlignment.Near, false);
-            VrStyle.DrawCleanText(g, "INAZUMA ELEVEN", logo, new RectangleF(28 * s, 14 * s, 560 * s, 44 * s), Color.White, StringAlignment.Near, StringAlignment.Near, false);
-        }
-
-        // Sous-titre
-        using (Font logoSub = new Font("Segoe UI", 10.5f * s, FontStyle.Bold | FontStyle.Italic))
-        {
-            VrStyle.DrawCleanText(g, "CHOISISSEZ VOTRE JEU", logoSub, new RectangleF(32 * s, 62 * s, 440 * s, 24 * s), VrStyle.GoldA, StringAlignment.Near, StringAlignment.Near, false);
-        }
-
-        DrawOnlinePill(g, w, s);
     }
 }
