@@ -10,6 +10,12 @@ seen = {}   # session id -> last heartbeat time
 rooms = {}  # room code -> number of open connections
 
 
+def log(line):
+    # One line at a time: handler threads printing together would splice their lines.
+    with lock:
+        print("%s %s" % (time.strftime("%H:%M:%S"), line), flush=True)
+
+
 def update_info():
     path = os.path.join(folder, "update_info.txt")
     if not os.path.isfile(path):
@@ -25,7 +31,7 @@ class Handler(socketserver.StreamRequestHandler):
 
     def handle(self):
         line = self.rfile.readline(4096).decode("utf-8", "replace").strip()
-        print("%s %s" % (time.strftime("%H:%M:%S"), line), flush=True)
+        log(line)
         parts = line.split()
         cmd = parts[0].upper() if parts else ""
         if cmd == "HEARTBEAT" and len(parts) > 1:
@@ -63,7 +69,7 @@ class Handler(socketserver.StreamRequestHandler):
                 rooms[code] -= 1
                 if rooms[code] <= 0:
                     del rooms[code]
-            print("%s left room %s" % (time.strftime("%H:%M:%S"), code), flush=True)
+            log("left room " + code)
         else:
             self.reply("UNKNOWN_CMD")
 
