@@ -201,6 +201,13 @@ public class GameTests
                 Assert.True((long)T.Call(f, "ReadProfilePlaySeconds", Path.Combine(csDir, "saves", "_default_meta.txt")) >= 1);
                 Assert.Equal("Sauvegarde active (Chrono Stones) : Sauvegarde Principale", Txt(f, "lblStatus"));
                 Assert.Single(seen);
+
+                // An executable that vanishes while its game runs (antivirus quarantine) is explained at exit.
+                Click(f, "btnKickOff");
+                File.Delete(Path.Combine(csDir, "cs_v2.exe"));
+                Assert.True(T.Pump(20000, () => Running(f) == 0 && seen.Count == 2), "the vanished executable was not explained");
+                Assert.Contains("cs_v2.exe a disparu pendant la partie", seen[1]);
+                File.Delete(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "antivirus_notice.txt"));
             }
         }, relay.Port));
     }
