@@ -197,7 +197,12 @@ internal partial class IE3V2Launcher : Form
             psi1.WorkingDirectory = csDir;
             psi1.UseShellExecute = false;
             ApplyEnv(psi1, "host", csUseRelay, "Joueur1", csCode);
-            try { Process.Start(psi1); } catch { }
+            try { Process.Start(psi1); }
+            catch (Exception ex)
+            {
+                IE3V2Launcher.ShowVrMessageDialog(this, "LANCEMENT IMPOSSIBLE", "CHRONO STONES TONNERRE", "Impossible de lancer cs_v2.exe :\n" + ex.Message, VrStyle.RedA, VrIconKind.Warning);
+                return;
+            }
             System.Windows.Forms.Timer t2 = new System.Windows.Forms.Timer();
             t2.Interval = 2200;
             t2.Tick += delegate
@@ -210,7 +215,12 @@ internal partial class IE3V2Launcher : Form
                 psi2.WorkingDirectory = csDir;
                 psi2.UseShellExecute = false;
                 ApplyEnv(psi2, "join", csUseRelay, "Joueur2", csCode);
-                try { Process.Start(psi2); } catch { }
+                try { Process.Start(psi2); }
+                catch (Exception ex)
+                {
+                    IE3V2Launcher.ShowVrMessageDialog(this, "LANCEMENT IMPOSSIBLE", "CHRONO STONES TONNERRE", "Impossible de lancer la 2e fenêtre (cs_v2.exe) :\n" + ex.Message, VrStyle.RedA, VrIconKind.Warning);
+                    return;
+                }
                 this.lblStatus.Text = "Chrono Stones Test 2 fenêtres actif (Salle " + csCode + ")";
             };
             t2.Start();
@@ -692,7 +702,7 @@ internal partial class IE3V2Launcher : Form
             {
                 actualSha = ComputeSha256(tmpFiltered);
             }
-            if (!string.IsNullOrEmpty(expectedSha) && !string.Equals(actualSha, expectedSha, StringComparison.OrdinalIgnoreCase))
+            if (string.IsNullOrEmpty(expectedSha) || !string.Equals(actualSha, expectedSha, StringComparison.OrdinalIgnoreCase))
             {
                 try
                 {
