@@ -63,7 +63,10 @@ internal partial class IE3V2Launcher : Form {
                     string dataDir = Path.Combine(GetCsDir(), "cs_data");
                     Directory.CreateDirectory(dataDir);
                     File.WriteAllText(Path.Combine(dataDir, "rom_path.txt"), dlg.FileName);
-                } catch { }
+                } catch (Exception ex) {
+                    ShowVrMessageDialog(this, "ROM NON ENREGISTRÉE", "CHRONO STONES TONNERRE EUR", "Le chemin de la ROM n'a pas pu être enregistré :\n" + ex.Message, VrStyle.RedA, VrIconKind.Warning);
+                    return;
+                }
                 lblStatus.Text = "ROM Chrono Stones prête : " + Path.GetFileName(dlg.FileName);
             } else {
                 string err;

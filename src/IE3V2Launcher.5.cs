@@ -436,7 +436,8 @@ partial class IE3V2Launcher : Form
 
                 // The Chrono Stones ROM path is stored in cs_data\rom_path.txt rather than in the
                 // config. It is rewritten on every save while a ROM is found, even if unchanged. A
-                // failed write is ignored, and the previous file stays as it was.
+                // failed write leaves the previous file as it was and is told in the status line.
+                string csRomSaveErr = null;
                 if (!string.IsNullOrEmpty(tempCsRom) && File.Exists(tempCsRom))
                 {
                     try
@@ -445,7 +446,7 @@ partial class IE3V2Launcher : Form
                         Directory.CreateDirectory(askDir);
                         File.WriteAllText(Path.Combine(askDir, "rom_path.txt"), tempCsRom);
                     }
-                    catch { }
+                    catch (Exception ex) { csRomSaveErr = ex.Message; }
                 }
 
                 // Runtime state is applied and the buttons refreshed before SaveConfig writes the
@@ -461,7 +462,7 @@ partial class IE3V2Launcher : Form
 
                 if (lblStatus != null)
                 {
-                    lblStatus.Text = "Paramètres du launcher enregistrés.";
+                    lblStatus.Text = csRomSaveErr == null ? "Paramètres du launcher enregistrés." : "Paramètres enregistrés, mais pas la ROM Chrono Stones : " + csRomSaveErr;
                 }
             }
             else
