@@ -114,12 +114,15 @@ internal partial class IE3V2Launcher : Form
 
     private void ShowBgmVolumePopup(Control anchor)
     {
-        // A second right-click closes the open popup instead of opening another one.
+        // A second right-click closes the open popup instead of opening another one. When its
+        // press has already closed the popup through Deactivate, the release that follows within
+        // a double-click time opens nothing.
         if (bgmVolumePopup != null && !bgmVolumePopup.IsDisposed)
         {
             bgmVolumePopup.Close();
             return;
         }
+        if ((DateTime.UtcNow - bgmVolumePopupClosedUtc).TotalMilliseconds < SystemInformation.DoubleClickTime) return;
 
         Form pop = new Form
         {
@@ -241,6 +244,7 @@ internal partial class IE3V2Launcher : Form
             SaveConfig();
             // Clearing the reference lets the next right-click build a fresh popup.
             bgmVolumePopup = null;
+            bgmVolumePopupClosedUtc = DateTime.UtcNow;
         };
 
         pop.Controls.AddRange(new Control[] { btnMute, bar, lblPct });
@@ -406,8 +410,9 @@ internal partial class IE3V2Launcher : Form
         btnBgm.MouseWheel += delegate(object s, MouseEventArgs e)
         {
             // Each wheel notch changes the volume by 5 %, clamped to 0–100 %, and is saved
-            // immediately.
-            double delta = e.Delta > 0 ? 0.05 : -0.05; ApplyBgmVolumeLive(bgmVolume + delta); SaveConfig();
+            // immediately. While muted only a notch up turns the music back on; a notch down
+            // leaves it muted.
+            double delta = e.Delta > 0 ? 0.05 : -0.05; if (delta > 0 || bgmEnabled) ApplyBgmVolumeLive(bgmVolume + delta); SaveConfig();
         };
         bgmButtons.Add(btnBgm);
 

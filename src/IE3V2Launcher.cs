@@ -83,6 +83,7 @@ partial class IE3V2Launcher : Form
     float bgmCurrentVol = 0;
     System.Windows.Forms.Timer bgmTimer;
     Form bgmVolumePopup;
+    DateTime bgmVolumePopupClosedUtc;
     System.Collections.Generic.List<VrSlantButton> updateButtons = new System.Collections.Generic.List<VrSlantButton>();
     System.Collections.Generic.List<VrSlantButton> bgmButtons = new System.Collections.Generic.List<VrSlantButton>();
 
