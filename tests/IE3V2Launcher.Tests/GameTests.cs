@@ -215,6 +215,8 @@ public class GameTests
     /// <summary>Answers the file dialog with the file that pick gives; records and closes other dialogs.</summary>
     static System.Windows.Forms.Timer PickFile(List<string> seen, Func<string> pick)
     {
+        // Mono's file dialog opens on the desktop when it has no last folder, and blocks on a message if it is absent.
+        Directory.CreateDirectory(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
         var t = new System.Windows.Forms.Timer { Interval = 150 };
         t.Tick += delegate
         {
