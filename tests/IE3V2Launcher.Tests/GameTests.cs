@@ -9,7 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
-/// <summary>Game view (job 5), launch (job 6), ROM choice (job 7), two-window test (job 15), crash rules.</summary>
+/// <summary>Game view, launch, ROM choice, two-window test, crash rules.</summary>
 public class GameTests
 {
     const BindingFlags NP = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic;

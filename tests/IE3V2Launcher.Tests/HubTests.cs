@@ -9,7 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
-/// <summary>Jobs 1-4 and 14: start and relay pill, startup intro, hub music, game tiles, window.</summary>
+/// <summary>Start and relay pill, startup intro, hub music, game tiles, window.</summary>
 public class HubTests
 {
     static string Dir(IE3V2Launcher f) { return T.Get<string>(f, "baseDir"); }

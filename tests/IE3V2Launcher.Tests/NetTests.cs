@@ -9,7 +9,7 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
-/// <summary>Update (job 12) through the relay stand-in, Discord presence (job 13), and their rules.</summary>
+/// <summary>Update through the relay stand-in, Discord presence, and their rules.</summary>
 public class NetTests
 {
     static Process Relay(string served, int port)

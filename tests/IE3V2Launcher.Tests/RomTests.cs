@@ -1,7 +1,7 @@
 using System.IO;
 using Xunit;
 
-/// <summary>ROM formats and their errors (job 7), through VerifyIe3Rom / VerifyChronoStonesRom.</summary>
+/// <summary>ROM formats and their errors, through VerifyIe3Rom / VerifyChronoStonesRom.</summary>
 public class RomTests
 {
     const ulong Ie3 = 0x00040000000F7F00UL, Cs = 0x0004000000136D00UL;

@@ -3,7 +3,7 @@ using System.Collections;
 using System.IO;
 using Xunit;
 
-/// <summary>The small rules the jobs rest on.</summary>
+/// <summary>The small rules the launcher rests on.</summary>
 public class RulesTests
 {
     static readonly Type L = typeof(IE3V2Launcher);

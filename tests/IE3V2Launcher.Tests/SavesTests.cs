@@ -6,7 +6,7 @@ using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
-/// <summary>Jobs 8-11 and 16 (saves, backups, settings, patch notes, crash log) and the config round trip.</summary>
+/// <summary>Saves, backups, settings, patch notes, crash log, and the config round trip.</summary>
 public class SavesTests
 {
     static readonly Type L = typeof(IE3V2Launcher);
@@ -70,7 +70,7 @@ public class SavesTests
     static string Rows(Form d) { return string.Join("|", RowsOf(d).Select(Name).OrderBy(n => n)); }
 
     [Fact]
-    public void Job8SavesManagerListsCopiesCreatesRenamesDeletesOpensSelects()
+    public void SavesManagerListsCopiesCreatesRenamesDeletesOpensSelects()
     {
         string log = Sandbox();
         T.WithLauncher(f =>
@@ -107,7 +107,7 @@ public class SavesTests
     }
 
     [Fact]
-    public void Job9AutoBackupKeepsFiveNewestPerSaveAndOpensFolders()
+    public void AutoBackupKeepsFiveNewestPerSaveAndOpensFolders()
     {
         string log = Sandbox();
         T.WithLauncher(f =>
@@ -153,7 +153,7 @@ public class SavesTests
     }
 
     [Fact]
-    public void Job10SettingsSaveOnOkUndoOnCancelOpenFolderAndDiagnosticCopies()
+    public void SettingsSaveOnOkUndoOnCancelOpenFolderAndDiagnosticCopies()
     {
         string log = Sandbox();
         T.WithLauncher(f =>
@@ -199,7 +199,7 @@ public class SavesTests
     }
 
     [Fact]
-    public void Job11PatchNotesShowServerNotesOnlyForANewerVersion()
+    public void PatchNotesShowServerNotesOnlyForANewerVersion()
     {
         T.WithLauncher(f =>
         {
@@ -235,7 +235,7 @@ public class SavesTests
     }
 
     [Fact]
-    public void Job16CrashLogAndZipPreviewGuard()
+    public void CrashLogAndZipPreviewGuard()
     {
         // The log goes beside the executable (here the test assembly).
         string log = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher_crash.log");
