@@ -564,7 +564,7 @@ partial class IE3V2Launcher : Form
 
         try
         {
-            string logHeader = "=== PritaTo Launcher v3.2.0 | " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " ===\r\n"
+            string logHeader = "=== PritaTo Launcher v" + LAUNCHER_VERSION + " | " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " ===\r\n"
                 + "Jeu  : " + gameLabel + " (" + role + ")\r\n"
                 + "OS   : " + Environment.OSVersion + "\r\n"
                 + "ROM  : " + Path.GetFileName(romFile ?? "") + "\r\n"

@@ -39,7 +39,7 @@ partial class IE3V2Launcher : Form
                 PaintVrModalBackground(e.Graphics, dlg.ClientSize.Width, dlg.ClientSize.Height, Color.FromArgb(155, VrStyle.GoldA));
             };
 
-            Panel header = BuildVrModalHeader(dlg, "PARAMÈTRES DU LAUNCHER", "PRÉFÉRENCES, AUDIO & ROMS  —  v3.2.0", VrStyle.GoldA);
+            Panel header = BuildVrModalHeader(dlg, "PARAMÈTRES DU LAUNCHER", "PRÉFÉRENCES, AUDIO & ROMS  —  v" + LAUNCHER_VERSION, VrStyle.GoldA);
 
             VrCard expCard = new VrCard()
             {
@@ -509,7 +509,7 @@ partial class IE3V2Launcher : Form
         bool vulkanOk = DwmNative.CanLoadDll("vulkan-1.dll");
 
         StringBuilder sb = new StringBuilder();
-        sb.AppendLine("Launcher         : v3.2.0");
+        sb.AppendLine("Launcher         : v" + LAUNCHER_VERSION);
         // A negative lastRelayPingMs is reported as offline. Any value of zero or more is shown as
         // a round-trip time in ms.
         sb.AppendLine("Serveur          : " + (lastRelayPingMs >= 0 ? "En ligne (" + lastRelayPingMs + " ms)" : "Hors ligne"));

@@ -442,7 +442,7 @@ internal partial class IE3V2Launcher : Form
         if (ex == null) return;
         try {
             string logPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "launcher_crash.log");
-            string content = "[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "] (" + source + ") v3.2.0\r\n" + ex + "\r\n\r\n";
+            string content = "[" + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + "] (" + source + ") v" + LAUNCHER_VERSION + "\r\n" + ex + "\r\n\r\n";
             File.AppendAllText(logPath, content, Encoding.UTF8);
         } catch {}
     }
