@@ -58,15 +58,15 @@ internal partial class IE3V2Launcher : Form
             int ac = accentCol.ToArgb();
             // Compares ARGB values rather than Color instances, because Color equality also
             // compares names. An accent other than red, green or gold falls back to cyan.
-            bool isD = ac == VrStyle.RedA.ToArgb(), isG = ac == VrStyle.GreenA.ToArgb(), isO = ac == VrStyle.GoldA.ToArgb();
+            bool isRed = ac == VrStyle.RedA.ToArgb(), isGreen = ac == VrStyle.GreenA.ToArgb(), isGold = ac == VrStyle.GoldA.ToArgb();
             VrSlantButton ok = new VrSlantButton();
             ok.Text = confirmText; ok.Location = new Point(236, by); ok.Size = new Size(218, 38); ok.Skew = 10;
-            ok.ColorA = isD ? VrStyle.RedA : isG ? VrStyle.GreenA : isO ? VrStyle.GoldA : VrStyle.CyanA;
-            ok.ColorB = isD ? VrStyle.RedB : isG ? VrStyle.GreenB : isO ? VrStyle.GoldB : VrStyle.CyanB;
+            ok.ColorA = isRed ? VrStyle.RedA : isGreen ? VrStyle.GreenA : isGold ? VrStyle.GoldA : VrStyle.CyanA;
+            ok.ColorB = isRed ? VrStyle.RedB : isGreen ? VrStyle.GreenB : isGold ? VrStyle.GoldB : VrStyle.CyanB;
             // Red marks a dangerous action: it gets a pink border and white text, while other
             // accents get a white border and dark text.
-            ok.BorderColor = isD ? Color.FromArgb(255, 190, 200) : Color.White;
-            ok.ForeColor = isD ? Color.White : VrStyle.TextDark;
+            ok.BorderColor = isRed ? Color.FromArgb(255, 190, 200) : Color.White;
+            ok.ForeColor = isRed ? Color.White : VrStyle.TextDark;
             ok.DrawSheen = true;
             ok.Font = new Font("Segoe UI", 9.4f, FontStyle.Bold | FontStyle.Italic);
             ok.Click += (s, e) => { dlg.DialogResult = DialogResult.OK; dlg.Close(); };
@@ -134,17 +134,17 @@ internal partial class IE3V2Launcher : Form
                     using (Font fBody = new Font("Segoe UI", 10.2f, FontStyle.Regular))
                     using (SolidBrush bBody = new SolidBrush(Color.FromArgb(206, 224, 248)))
                     using (Pen sep = new Pen(Color.FromArgb(90, VrStyle.GoldA), 1.5f))
-                    using (StringFormat speak = new StringFormat())
+                    using (StringFormat sfCenter = new StringFormat())
                     {
-                        speak.Alignment = StringAlignment.Center;
-                        speak.LineAlignment = StringAlignment.Center;
-                        speak.HotkeyPrefix = System.Drawing.Text.HotkeyPrefix.None;
+                        sfCenter.Alignment = StringAlignment.Center;
+                        sfCenter.LineAlignment = StringAlignment.Center;
+                        sfCenter.HotkeyPrefix = System.Drawing.Text.HotkeyPrefix.None;
                         // With a body height of 282, mid is 141. The title spans 93..117, the
                         // separator sits at 123 and the text spans 133..189.
                         int mid = body.Height / 2;
                         VrStyle.DrawCleanText(g, "CHANGELOG  —  v" + LAUNCHER_VERSION, fTitle, new RectangleF(12, mid - 48, body.Width - 24, 24), VrStyle.GoldA, StringAlignment.Center, StringAlignment.Center, true);
                         g.DrawLine(sep, body.Width / 2 - 70, mid - 18, body.Width / 2 + 70, mid - 18);
-                        g.DrawString("Le contenu des futures mises à jour sera marqué ici.", fBody, bBody, new RectangleF(24, mid - 8, body.Width - 48, 56), speak);
+                        g.DrawString("Le contenu des futures mises à jour sera marqué ici.", fBody, bBody, new RectangleF(24, mid - 8, body.Width - 48, 56), sfCenter);
                     }
                 }
             };

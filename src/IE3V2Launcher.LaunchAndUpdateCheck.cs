@@ -536,8 +536,7 @@ internal partial class IE3V2Launcher : Form
                 }
                 if (!string.IsNullOrEmpty(launcherSha))
                 {
-                    string selfPath = Application.ExecutablePath;
-                    string localSha = ComputeSha256(selfPath);
+                    string localSha = ComputeSha256(Application.ExecutablePath);
                     needLauncher = !string.Equals(localSha, launcherSha, StringComparison.OrdinalIgnoreCase);
                 }
             }
@@ -648,7 +647,7 @@ internal partial class IE3V2Launcher : Form
             Directory.CreateDirectory(dir);
         }
         string tmpDownload = destPath + (isGzip ? ".gz.tmp" : ".new");
-        string tmpFiltered = destPath + ".new";
+        string tmpStaged = destPath + ".new";
         int dlSpan = (int)((double)pctSpan * 0.8);
         try
         {
@@ -667,7 +666,7 @@ internal partial class IE3V2Launcher : Form
                 {
                     using (System.IO.Compression.GZipStream gz = new System.IO.Compression.GZipStream(fsIn, System.IO.Compression.CompressionMode.Decompress))
                     {
-                        using (FileStream fsOut = File.Create(tmpFiltered))
+                        using (FileStream fsOut = File.Create(tmpStaged))
                         {
                             using (SHA256 sha = SHA256.Create())
                             {
@@ -700,13 +699,13 @@ internal partial class IE3V2Launcher : Form
             }
             else
             {
-                actualSha = ComputeSha256(tmpFiltered);
+                actualSha = ComputeSha256(tmpStaged);
             }
             if (string.IsNullOrEmpty(expectedSha) || !string.Equals(actualSha, expectedSha, StringComparison.OrdinalIgnoreCase))
             {
                 try
                 {
-                    File.Delete(tmpFiltered);
+                    File.Delete(tmpStaged);
                 }
                 catch
                 {
@@ -728,9 +727,9 @@ internal partial class IE3V2Launcher : Form
             }
             try
             {
-                if (File.Exists(tmpFiltered))
+                if (File.Exists(tmpStaged))
                 {
-                    File.Delete(tmpFiltered);
+                    File.Delete(tmpStaged);
                 }
             }
             catch
@@ -776,7 +775,7 @@ internal partial class IE3V2Launcher : Form
             {
                 try
                 {
-                    File.Move(tmpFiltered, destPath);
+                    File.Move(tmpStaged, destPath);
                     break;
                 }
                 catch (IOException)
@@ -803,9 +802,9 @@ internal partial class IE3V2Launcher : Form
         {
             try
             {
-                if (File.Exists(tmpFiltered))
+                if (File.Exists(tmpStaged))
                 {
-                    File.Delete(tmpFiltered);
+                    File.Delete(tmpStaged);
                 }
             }
             catch

@@ -294,8 +294,8 @@ internal partial class IE3V2Launcher : Form
         {
             // The first existing file wins, in this order: assets, launcher folder, then parent
             // folder. Null is returned when none exists.
-            string a3 = Path.Combine(baseDir, "assets", "ie3_banner.jpg");
-            if (File.Exists(a3)) return LoadFastBitmapUnlocked(a3);
+            string assetsBanner = Path.Combine(baseDir, "assets", "ie3_banner.jpg");
+            if (File.Exists(assetsBanner)) return LoadFastBitmapUnlocked(assetsBanner);
             string local = Path.Combine(baseDir, "launcher_banner.jpg");
             if (File.Exists(local)) return LoadFastBitmapUnlocked(local);
             string parent = Path.GetFullPath(Path.Combine(baseDir, "..", "launcher_banner.jpg"));
@@ -354,7 +354,7 @@ internal partial class IE3V2Launcher : Form
         int rightX = 954;
 
         // Bouton statut de mise à jour
-        VrSlantButton btnPlay = new VrSlantButton
+        VrSlantButton btnUpdate = new VrSlantButton
         {
             Text = "À JOUR",
             Icon = VrIconKind.Check,
@@ -367,8 +367,8 @@ internal partial class IE3V2Launcher : Form
             ForeColor = Color.FromArgb(170, 228, 205),
             Font = new Font("Segoe UI", 7.8f, FontStyle.Bold | FontStyle.Italic)
         };
-        btnPlay.Click += delegate { OnUpdateButtonClick(); };
-        updateButtons.Add(btnPlay);
+        btnUpdate.Click += delegate { OnUpdateButtonClick(); };
+        updateButtons.Add(btnUpdate);
 
         // Bouton Discord
         VrSlantButton btnDiscord = new VrSlantButton
@@ -515,7 +515,7 @@ internal partial class IE3V2Launcher : Form
         };
         btnClose.Click += delegate { this.Close(); };
 
-        header.Controls.AddRange(new Control[] { btnPlay, btnDiscord, btnBgm, btnPatchNotes, btnSettings, btnRefresh, btnMin, fullBtn, btnClose });
+        header.Controls.AddRange(new Control[] { btnUpdate, btnDiscord, btnBgm, btnPatchNotes, btnSettings, btnRefresh, btnMin, fullBtn, btnClose });
     }
 
     private void BuildHubView()
@@ -572,7 +572,7 @@ internal partial class IE3V2Launcher : Form
             int col = i % 3;
             int row = i / 3;
             // Only tiles at index 2 and 4 are available, show a hand cursor and react to clicks.
-            bool isIE1 = (i == 2);
+            bool isIE3 = (i == 2);
             bool isCS = (i == 4);
 
             VrGameTile tile = new VrGameTile
@@ -581,14 +581,14 @@ internal partial class IE3V2Launcher : Form
                 GameTitle = titles[i],
                 GameSubtitle = isCS ? "Chrono Stones — Coop Online 60 FPS" : subtitles[i],
                 AccentColor = colors[i],
-                Available = isIE1 || isCS,
-                CoverImage = (tileCovers[i] != null ? tileCovers[i] : (isIE1 ? bannerImg : (isCS ? csBannerImg : null))),
+                Available = isIE3 || isCS,
+                CoverImage = (tileCovers[i] != null ? tileCovers[i] : (isIE3 ? bannerImg : (isCS ? csBannerImg : null))),
                 Location = new Point(originX + col * (tileW + spacingX), originY + row * (tileH + spacingY)),
                 Size = new Size(tileW, tileH),
-                Cursor = (isIE1 || isCS) ? Cursors.Hand : Cursors.Default
+                Cursor = (isIE3 || isCS) ? Cursors.Hand : Cursors.Default
             };
             // The boolean passed here selects which title the intro transition starts.
-            if (isIE1) tile.Click += delegate { StartGameIntroTransition(false); };
+            if (isIE3) tile.Click += delegate { StartGameIntroTransition(false); };
             else if (isCS) tile.Click += delegate { StartGameIntroTransition(true); };
 
             gameTiles[i] = tile;
@@ -667,7 +667,7 @@ internal partial class IE3V2Launcher : Form
                     g.FillRectangle(shade, 0, 0, w, h);
                 }
             }
-            using (SolidBrush accent = new SolidBrush(Color.FromArgb(24, 0, 224, 255)))
+            using (SolidBrush accent = new SolidBrush(Color.FromArgb(24, VrStyle.CyanA)))
             {
                 g.FillPolygon(accent, new Point[]
                 {

@@ -243,9 +243,9 @@ partial class IE3V2Launcher : Form
                 }
 
                 // Title ID depuis l'en-tête NCCH
-                ulong splitId = BitConverter.ToUInt64(ncchHeader, 0x118);
+                ulong programId = BitConverter.ToUInt64(ncchHeader, 0x118);
                 // The ID at 0x118 is preferred; the one at 0x108 is used only when it is zero.
-                foundTid = (splitId != 0) ? splitId : BitConverter.ToUInt64(ncchHeader, 0x108);
+                foundTid = (programId != 0) ? programId : BitConverter.ToUInt64(ncchHeader, 0x108);
                 productCode = Encoding.ASCII.GetString(ncchHeader, 0x150, 0x10).TrimEnd('\0');
 
                 // Détection chiffrement depuis flag NCCH + vérification ExeFS
@@ -463,8 +463,8 @@ partial class IE3V2Launcher : Form
             try
             {
                 string saved = File.ReadAllText(romPathFile).Trim();
-                ulong savedTid; string savedCode; bool savedEnc; string savedErr;
-                if (VerifyChronoStonesRom(saved, out savedTid, out savedCode, out savedEnc, out savedErr)) return saved;
+                ulong savedTid; string savedCode; bool savedDecrypted; string savedErr;
+                if (VerifyChronoStonesRom(saved, out savedTid, out savedCode, out savedDecrypted, out savedErr)) return saved;
                 // A saved path to a file that no longer exists fails silently and falls through to
                 // the scan.
                 if (!string.IsNullOrEmpty(saved) && File.Exists(saved))
@@ -479,8 +479,8 @@ partial class IE3V2Launcher : Form
             string[] files = Directory.GetFiles(dir, "*.3ds").Concat(Directory.GetFiles(dir, "*.cci")).Concat(Directory.GetFiles(dir, "*.cxi")).Concat(Directory.GetFiles(dir, "*.cia")).ToArray();
             foreach (string f in files)
             {
-                ulong tid; string code; bool enc; string err;
-                if (VerifyChronoStonesRom(f, out tid, out code, out enc, out err)) return f;
+                ulong tid; string code; bool decrypted; string err;
+                if (VerifyChronoStonesRom(f, out tid, out code, out decrypted, out err)) return f;
                 string lower = Path.GetFileName(f).ToLowerInvariant();
                 // Matching on the low 32 bits catches Chrono Stones updates and DLC too. For
                 // example, an update CIA fails with foundTid set, so its "MISE À JOUR" message is
@@ -688,8 +688,8 @@ partial class IE3V2Launcher : Form
             using (var ofd = new OpenFileDialog { Title = "Sélectionner la ROM Chrono Stones Tonnerre EUR (0004000000136D00)", Filter = "ROM Nintendo 3DS (*.3ds;*.cci;*.cxi;*.cia)|*.3ds;*.cci;*.cxi;*.cia|Tous les fichiers (*.*)|*.*" })
             {
                 if (ofd.ShowDialog(this) != DialogResult.OK) return;
-                ulong selTid; string selCode; bool selEnc; string selErr;
-                if (!VerifyChronoStonesRom(ofd.FileName, out selTid, out selCode, out selEnc, out selErr))
+                ulong selTid; string selCode; bool selDecrypted; string selErr;
+                if (!VerifyChronoStonesRom(ofd.FileName, out selTid, out selCode, out selDecrypted, out selErr))
                 {
                     ShowVrMessageDialog(this, "MAUVAISE ROM", "CHRONO STONES TONNERRE EUR", "ROM refusée !\n\n" + selErr, VrStyle.RedA, VrIconKind.Warning);
                     return;

@@ -45,14 +45,14 @@ partial class IE3V2Launcher : Form
         {
             // The path is dataDir/user/savedata/<title id>. Listing passes the profile folder
             // itself as dataDir.
-            string ud = Path.Combine(dataDir, "user", "savedata", GetCurrentTitleId());
-            if (Directory.Exists(ud))
+            string saveDir = Path.Combine(dataDir, "user", "savedata", GetCurrentTitleId());
+            if (Directory.Exists(saveDir))
             {
-                string[] fl = Directory.GetFiles(ud);
-                if (fl.Length > 0)
+                string[] files = Directory.GetFiles(saveDir);
+                if (files.Length > 0)
                 {
                     hasFiles = true;
-                    foreach (string f in fl)
+                    foreach (string f in files)
                     {
                         DateTime w = File.GetLastWriteTime(f);
                         if (w > best) best = w;

@@ -513,8 +513,7 @@ private static string SanitizeRoomCodeInput(string raw) {
     // Uppercasing first lets lowercase letters pass the A-Z test. Rejected characters are dropped
     // without counting toward the 12-character limit: "ab c-12" -> "ABC-12". Accented letters such
     // as "é" stay outside A-Z and are dropped.
-    string u = raw.ToUpperInvariant();
-    foreach (char c in u) {
+    foreach (char c in raw.ToUpperInvariant()) {
         if ((c >= 'A' && c <= 'Z') || (c >= '0' && c <= '9') || c == '-' || c == '_') {
             sb.Append(c);
             if (sb.Length >= 12) break;

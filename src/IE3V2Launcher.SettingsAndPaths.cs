@@ -199,8 +199,8 @@ partial class IE3V2Launcher : Form
             };
 
             string tempIe3Rom = romPath;
-            string csRomPath;
-            string tempCsRom = FindChronoStonesRomPath(out csRomPath);
+            string csRomDiag;
+            string tempCsRom = FindChronoStonesRomPath(out csRomDiag);
 
             Label lblIe3Title = new Label()
             {
@@ -301,13 +301,13 @@ partial class IE3V2Launcher : Form
                     if (ofd.ShowDialog(dlg) == DialogResult.OK)
                     {
                         ulong tid;
-                        string region;
-                        bool isPatched;
+                        string productCode;
+                        bool isDecrypted;
                         string reason;
 
                         // Only the pass/fail result decides acceptance here. A rejected file keeps
                         // the earlier selection.
-                        if (!VerifyChronoStonesRom(ofd.FileName, out tid, out region, out isPatched, out reason))
+                        if (!VerifyChronoStonesRom(ofd.FileName, out tid, out productCode, out isDecrypted, out reason))
                         {
                             ShowVrMessageDialog(dlg, "MAUVAISE ROM", "CHRONO STONES TONNERRE EUR",
                                 "ROM refusée !\n\n" + reason, VrStyle.RedA, VrIconKind.Warning);
@@ -442,9 +442,9 @@ partial class IE3V2Launcher : Form
                 {
                     try
                     {
-                        string askDir = Path.Combine(GetCsDir(), "cs_data");
-                        Directory.CreateDirectory(askDir);
-                        File.WriteAllText(Path.Combine(askDir, "rom_path.txt"), tempCsRom);
+                        string csDataDir = Path.Combine(GetCsDir(), "cs_data");
+                        Directory.CreateDirectory(csDataDir);
+                        File.WriteAllText(Path.Combine(csDataDir, "rom_path.txt"), tempCsRom);
                     }
                     catch (Exception ex) { csRomSaveErr = ex.Message; }
                 }

@@ -52,10 +52,10 @@ internal partial class IE3V2Launcher : Form {
 
             if (activeGameIsCS) {
                 ulong tid;
-                string typeName, err;
-                bool ysBattle;
+                string productCode, err;
+                bool isDecrypted;
                 // A rejected file returns before any path is stored.
-                if (!VerifyChronoStonesRom(dlg.FileName, out tid, out typeName, out ysBattle, out err)) {
+                if (!VerifyChronoStonesRom(dlg.FileName, out tid, out productCode, out isDecrypted, out err)) {
                     ShowVrMessageDialog(this, "MAUVAISE ROM", "CHRONO STONES TONNERRE EUR", "ROM refusée !" + "\n\n" + err, VrStyle.RedA, VrIconKind.Warning);
                     return;
                 }

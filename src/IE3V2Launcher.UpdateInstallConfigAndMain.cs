@@ -156,8 +156,8 @@ internal partial class IE3V2Launcher : Form
                 Application.DoEvents();
             };
 
-            bool wasBgmPlaying = needBgmUpdate;
-            if (wasBgmPlaying) ShutdownBgm();
+            bool bgmStoppedForUpdate = needBgmUpdate;
+            if (bgmStoppedForUpdate) ShutdownBgm();
 
             dlg.Shown += (s, e) => ThreadPool.QueueUserWorkItem(delegate
             {
@@ -190,13 +190,13 @@ internal partial class IE3V2Launcher : Form
                         string fileLbl = Path.GetFileName(dlName).Replace(".zip", "").Replace("launcher/", "");
                         string destPath = Path.Combine(tempDir, Path.GetFileName(dlName));
 
-                        long lastResumeReportMs = -1;
+                        long lastReportMs = -1;
                         DownloadFileFromRelay(dlName, destPath, delegate(long done, long total)
                         {
                             long nowMs = Environment.TickCount;
-                            if (lastResumeReportMs < 0 || nowMs - lastResumeReportMs >= 80 || done >= total)
+                            if (lastReportMs < 0 || nowMs - lastReportMs >= 80 || done >= total)
                             {
-                                lastResumeReportMs = nowMs;
+                                lastReportMs = nowMs;
                                 report("Téléchargement de " + fileLbl + " (" + (i + 1) + "/" + downloads.Count + ")", null, (int)(done * 1000L / total));
                             }
                         });
@@ -209,8 +209,8 @@ internal partial class IE3V2Launcher : Form
                         // puis on swap tout d'un coup : aucune fenêtre de dossier manquant pendant l'extraction.
                         if (toReplace.Count > 0 || restartLauncher)
                         {
-                            report("Préparation de la restauration...", restartLauncher ? "Intégration du personnage personnalisé" : null, (int)(900));
-                            string applyPrepErr = LauncherData.PrepareApplyPackases(
+                            report("Préparation de la restauration...", restartLauncher ? "Intégration du personnage personnalisé" : null, 900);
+                            string applyPrepErr = LauncherData.PrepareApplyPacks(
                                 toReplace, tempZips, baseDir, tempDir, restartLauncher,
                                 (msg) => report("Préparation de la restauration... " + msg, null, 900));
                             if (applyPrepErr != null) failMsg = applyPrepErr;
@@ -239,7 +239,7 @@ internal partial class IE3V2Launcher : Form
 
             if (failMsg != null)
             {
-                if (wasBgmPlaying) { EnsureBgmStarted(); RefreshBgmButtons(); }
+                if (bgmStoppedForUpdate) { EnsureBgmStarted(); RefreshBgmButtons(); }
                 ShowVrMessageDialog(this, "ERREUR DE MISE À JOUR", "INSTALLATION INTERROMPUE", "Échec de la mise à jour :\n" + failMsg, VrStyle.RedA, VrIconKind.Warning);
                 return;
             }
@@ -285,10 +285,9 @@ internal partial class IE3V2Launcher : Form
             }
 
             // Normal Sync Success
-            bool wasBgmMenuPlaying = wasBgmPlaying;
             updateAvailable = false; needBoejUpdate = false; needCsUpdate = false; needCsDllUpdate = false; needCsReglagesUpdate = false; needCsIpsUpdate = false; needBgmUpdate = false; needLauncherUpdate = false;
             RefreshUpdateButtons();
-            if (wasBgmMenuPlaying) { EnsureBgmStarted(); RefreshBgmButtons(); }
+            if (bgmStoppedForUpdate) { EnsureBgmStarted(); RefreshBgmButtons(); }
             if (lblStatus != null) lblStatus.Text = "Mise à jour v" + latestVersionStr + " installée avec succès !";
             ShowVrMessageDialog(this, "MISE À JOUR INSTALLÉE", "VERSION v" + latestVersionStr, "Mise à jour v" + latestVersionStr + " installée avec succès !\nTu peux maintenant lancer le jeu.", VrStyle.GreenA, VrIconKind.Check);
         }

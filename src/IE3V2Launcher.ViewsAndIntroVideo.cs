@@ -145,8 +145,8 @@ internal partial class IE3V2Launcher : Form
     }
     string FindStartupIntroPath()
     {
-        foreach (string rel in new string[] { Path.Combine(baseDir, "assets", "PritaTo_Intro_Complete.mp4"), Path.Combine(baseDir, "PritaTo_Intro_Complete.mp4") })
-            if (File.Exists(rel)) return rel;
+        foreach (string cand in new string[] { Path.Combine(baseDir, "assets", "PritaTo_Intro_Complete.mp4"), Path.Combine(baseDir, "PritaTo_Intro_Complete.mp4") })
+            if (File.Exists(cand)) return cand;
         
         try
         {
@@ -187,7 +187,7 @@ internal partial class IE3V2Launcher : Form
             Path.Combine(GetIe3Dir(), "ie3_intro.mp4")
         };
         // The first existing candidate wins, so the list order sets the precedence.
-        foreach (string rel in cands) if (File.Exists(rel)) return rel;
+        foreach (string cand in cands) if (File.Exists(cand)) return cand;
         return null;
     }
 
@@ -247,8 +247,7 @@ internal partial class IE3V2Launcher : Form
         int y = this.ClientSize.Height - pad - videoHudOverlay.Height;
         // The HUD is a separate owned window, so its location is in screen coordinates. It sits 22
         // scaled pixels in from the bottom-right corner of the client area.
-        Point s = this.PointToScreen(new Point(x, y));
-        videoHudOverlay.Location = s;
+        videoHudOverlay.Location = this.PointToScreen(new Point(x, y));
     }
 
     void HideVideoHudOverlay()
@@ -393,8 +392,7 @@ internal partial class IE3V2Launcher : Form
                     // the view is revealed.
                     if (!mfSawPlaying)
                     {
-                        TimeSpan wait = DateTime.UtcNow - introStartUtc;
-                        if (wait.TotalMilliseconds > 4000.0)
+                        if ((DateTime.UtcNow - introStartUtc).TotalMilliseconds > 4000.0)
                         {
                             if (fadeKind == FadeKind.None) FinishIntroAndRevealIE3();
                             return;

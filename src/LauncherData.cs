@@ -29,7 +29,7 @@ internal static class LauncherData
     }
 
     // restartLauncher: the caller downloads no launcher pack, so there is nothing extra to prepare.
-    public static string PrepareApplyPackases(List<string> toReplace, List<string> zips, string baseDir, string tempDir, bool restartLauncher, Action<string> progress)
+    public static string PrepareApplyPacks(List<string> toReplace, List<string> zips, string baseDir, string tempDir, bool restartLauncher, Action<string> progress)
     {
         string current = null;
         try

@@ -160,13 +160,13 @@ public class NetTests
         Func<bool> clean = () => !tree().Any(p => p.Contains("maj_new") || p.Contains("_old"));
 
         Assert.Contains("non préparée", LauncherData.ApplyPreparedPack(rel, b, "MAJ_V2", false, null));
-        Assert.Contains(@"Reglages_FILE", LauncherData.PrepareApplyPackases(rel, new List<string> { good, bad }, b, tmp, false, null));
+        Assert.Contains(@"Reglages_FILE", LauncherData.PrepareApplyPacks(rel, new List<string> { good, bad }, b, tmp, false, null));
         Assert.True(clean());
         Assert.Equal("v1", File.ReadAllText(Path.Combine(boej, "contenu.txt")));
         Assert.False(Directory.Exists(reg));
 
         // Prepared packs leave the install alone until applied; a missing target is created.
-        Assert.Null(LauncherData.PrepareApplyPackases(rel, new List<string> { good, good2 }, b, tmp, false, null));
+        Assert.Null(LauncherData.PrepareApplyPacks(rel, new List<string> { good, good2 }, b, tmp, false, null));
         Assert.Equal("v1", File.ReadAllText(Path.Combine(boej, "contenu.txt")));
         Assert.False(Directory.Exists(reg));
         Assert.Null(LauncherData.ApplyPreparedPack(rel, b, "MAJ_V2", false, null));
@@ -176,7 +176,7 @@ public class NetTests
 
         // The second swap fails (a file stands in its way): the first folder gets its old content back.
         Zip(good, "v3");
-        Assert.Null(LauncherData.PrepareApplyPackases(rel, new List<string> { good, good2 }, b, tmp, false, null));
+        Assert.Null(LauncherData.PrepareApplyPacks(rel, new List<string> { good, good2 }, b, tmp, false, null));
         Directory.Delete(reg, true);
         File.WriteAllText(reg, "bloque");
         Assert.Contains("Impossible de remplacer", LauncherData.ApplyPreparedPack(rel, b, "MAJ_V2", false, null));
