@@ -161,12 +161,12 @@ internal class VrDiffDetailsPanel : Panel
             using (Font titleFont = new Font("Segoe UI", Math.Max(7.2f, 8.3f * s), FontStyle.Bold | FontStyle.Italic))
             using (Font badgeFont = new Font("Segoe UI", Math.Max(6.8f, 7.5f * s), FontStyle.Bold))
             {
-                float badgeWTitle;
+                float badgeTextW;
                 // Typographic format measures without GDI+ padding, and HotkeyPrefix.None keeps
                 // '&' literal, so the badge box fits the text tightly plus explicit padding.
                 using (StringFormat bmF = new StringFormat(StringFormat.GenericTypographic) { HotkeyPrefix = System.Drawing.Text.HotkeyPrefix.None })
-                    badgeWTitle = g.MeasureString(badge, badgeFont, 400, bmF).Width;
-                float badgeBoxW = badgeWTitle + Math.Max(12f, 16f * s);
+                    badgeTextW = g.MeasureString(badge, badgeFont, 400, bmF).Width;
+                float badgeBoxW = badgeTextW + Math.Max(12f, 16f * s);
                 float badgeBoxH = Math.Max(15f, 18f * s);
                 // The badge is right-aligned and vertically centred in the title row, nudged 1.5px
                 // down.

@@ -69,16 +69,16 @@ internal partial class IE3V2Launcher : Form
         private static float DrawBadge(Graphics g, string text, Font font, float x, float y, Color color)
         {
             float w = g.MeasureString(text, font).Width + 14f;
-            RectangleF br = new RectangleF(x, y, w, 18f);
-            using (GraphicsPath bp = VrStyle.SlantRectF(br, 5f))
+            RectangleF badgeRect = new RectangleF(x, y, w, 18f);
+            using (GraphicsPath bp = VrStyle.SlantRectF(badgeRect, 5f))
             using (SolidBrush fill = new SolidBrush(Color.FromArgb(40, color)))
             using (Pen pen = new Pen(color, 1.1f))
             {
                 g.FillPath(fill, bp);
                 g.DrawPath(pen, bp);
             }
-            VrStyle.DrawCleanText(g, text, font, br, color, StringAlignment.Center, StringAlignment.Center, false);
-            return br.Right + 6f;
+            VrStyle.DrawCleanText(g, text, font, badgeRect, color, StringAlignment.Center, StringAlignment.Center, false);
+            return badgeRect.Right + 6f;
         }
     }
 }

@@ -263,9 +263,9 @@ internal class VrSlantButton : Control {
             float iw = Math.Max(12f, Math.Min(17f, rect.Height * 0.52f));
             float ix = rect.X + togLeftInset + 8f;
             float iy = rect.Y + (rect.Height - iw) * 0.5f;
-            Color tic = ToggleOn ? VrStyle.CyanA : Color.FromArgb(140, 165, 200);
+            Color iconColor = ToggleOn ? VrStyle.CyanA : Color.FromArgb(140, 165, 200);
             VrStyle.DrawVectorIcon(g, Icon != VrIconKind.None ? Icon : (ToggleOn ? VrIconKind.Toggle : VrIconKind.ToggleOff),
-                new RectangleF(ix, iy, iw, iw), tic);
+                new RectangleF(ix, iy, iw, iw), iconColor);
 
             float badgeLeftInset = togLeftInset + 8f;
             float rightPad = 0;
